@@ -264,25 +264,27 @@ public class NativeHostForm : Form {
     private void LaunchGameClick() {
         string error;
         // A false result with a null error shows no failure text. UpdateStatus still runs either
-        // way.
-        if (!NativeHost.LaunchGame(out error) && error != null) {
+        // way, first, so that it doesn't overwrite the failure text before the next tick.
+        var launched = NativeHost.LaunchGame(out error);
+        UpdateStatus();
+        if (!launched && error != null) {
             StatusLabel.Text = "启动游戏失败";
             StatusLabel.ForeColor = ErrorColor;
             DetailLabel.Text = error;
             DetailLabel.ForeColor = ErrorColor;
         }
-        UpdateStatus();
     }
 
     private void CloseGameClick() {
         string error;
-        if (!NativeHost.CloseGame(out error) && error != null) {
+        var closed = NativeHost.CloseGame(out error);
+        UpdateStatus();
+        if (!closed && error != null) {
             StatusLabel.Text = "关闭游戏失败";
             StatusLabel.ForeColor = ErrorColor;
             DetailLabel.Text = error;
             DetailLabel.ForeColor = ErrorColor;
         }
-        UpdateStatus();
     }
 
     private void OpenWeb() {

@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Xunit;
+
+public class ProgramTests {
+    [Fact]
+    public void StartRunsTheServiceAndTheWindowUntilExit() {
+        using (var program = new TestProgram()) {
+            var texts = program.WaitForText("本地服务已启动");
+            Assert.Contains("游戏状态：未运行", texts);
+            Assert.Contains("网页连接：等待网页连接", texts);
+        }
+        // 退出 ended Main, which freed the port.
+        var listener = new TcpListener(IPAddress.Loopback, 28770);
+        listener.Start();
+        listener.Stop();
+    }
+
+    [Fact]
+    public void StartWithThePortTakenShowsTheReason() {
+        var blocker = new TcpListener(IPAddress.Loopback, 28770);
+        blocker.Start();
+        try {
+            using (var program = new TestProgram()) {
+                var texts = program.WaitForText("本地服务启动失败：");
+                Assert.Contains("in use", texts);
+            }
+        } finally {
+            blocker.Stop();
+        }
+    }
+
+    [Fact]
+    public void GamePathSetInTheDialogIsReadByTheNextStart() {
+        var game = Path.GetTempFileName();
+        File.Delete(TestProgram.Settings);
+        using (var program = new TestProgram()) {
+            program.Form.BeginInvoke(new System.Action(() => TestProgram.All(program.Form).OfType<Button>().First(b => b.Text == "设置游戏路径").PerformClick()));
+            var dialog = TestProgram.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("选择游戏可执行文件")));
+            dialog.Invoke(new System.Action(() => {
+                // The file name box is the one combo box that can be typed in.
+                TestProgram.All(dialog).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = game;
+                TestProgram.All(dialog).OfType<Button>().Single(b => b.Text == "Open").PerformClick();
+            }));
+            program.WaitForText("游戏路径：" + game);
+        }
+        using (var program = new TestProgram()) {
+            program.WaitForText("游戏路径：" + game);
+        }
+    }
+
+    [Fact]
+    public void LaunchWithNoPathShowsTheReason() {
+        File.Delete(TestProgram.Settings);
+        using (var program = new TestProgram()) {
+            program.Click("启动游戏");
+            var texts = program.Texts();
+            Assert.Contains("启动游戏失败", texts);
+            Assert.Contains("未设置游戏路径", texts);
+        }
+    }
+}
