@@ -4,6 +4,7 @@ XVFB = $(if $(DISPLAY),,xvfb-run -a)
 
 build:
 	gcc -shared -fPIC -o stubs/kernel32.so stubs/kernel32.c
+	dotnet build stubs/PathOfIdle -c Release
 	dotnet build tests -c Release
 
 test: build

@@ -53,6 +53,19 @@ public class ProgramTests {
     }
 
     [Fact]
+    public void LaunchAndCloseTheGameFromTheWindow() {
+        File.WriteAllText(TestProgram.Settings, TestGame.Executable);
+        using (var program = new TestProgram()) {
+            program.Click("启动游戏");
+            var texts = program.WaitForText("游戏状态：已连接");
+            Assert.Contains("游戏运行中", texts);
+            program.Click("关闭游戏");
+            program.WaitForText("游戏状态：未运行");
+            Assert.Empty(System.Diagnostics.Process.GetProcessesByName("PathOfIdle"));
+        }
+    }
+
+    [Fact]
     public void LaunchWithNoPathShowsTheReason() {
         File.Delete(TestProgram.Settings);
         using (var program = new TestProgram()) {

@@ -28,10 +28,10 @@ public sealed class TestProgram : IDisposable {
     }
 
     /// <summary>
-    /// Every label's text, one a line.
+    /// Every control's text, one a line.
     /// </summary>
     public string Texts() {
-        return (string)Form.Invoke(new Func<string>(() => string.Join("\n", All(Form).OfType<Label>().Select(l => l.Text))));
+        return (string)Form.Invoke(new Func<string>(() => string.Join("\n", All(Form).Select(c => c.Text))));
     }
 
     public void Click(string button) {
