@@ -142,6 +142,33 @@ public static class NativeHost {
     }
 
     private static void Answer(HttpListenerContext context) {
-        context.Response.StatusCode = 404;
+        var query = context.Request.QueryString;
+        var path = context.Request.Url.AbsolutePath;
+        int depth;
+        int.TryParse(query["depth"], out depth);
+        string body, type = "application/json";
+        if (path == "/") {
+            body = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "index.html"));
+            type = "text/html";
+        } else if (path == "/api/snapshot") {
+            body = M1SchemaReader.SnapshotJson();
+        } else if (path == "/api/tables") {
+            body = M1SchemaReader.TablesJson();
+        } else if (path == "/api/ui/equip-field") {
+            body = M1SchemaReader.UiEquipFieldJson();
+        } else if (path == "/api/ui/tree") {
+            body = M1SchemaReader.UiTreeJson(depth);
+        } else if (path == "/api/ui/talent") {
+            body = M1SchemaReader.UiTreeJsonTalent(depth, query["panel"] ?? "root");
+        } else {
+            context.Response.StatusCode = 404;
+            body = "{\"error\":\"not found\"}";
+        }
+        // Any data route answered counts as the data page asking.
+        if (path != "/" && context.Response.StatusCode == 200) LastDataRequest = DateTime.UtcNow;
+        var bytes = Encoding.UTF8.GetBytes(body);
+        context.Response.ContentType = type + "; charset=utf-8";
+        context.Response.ContentLength64 = bytes.Length;
+        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
     }
 }

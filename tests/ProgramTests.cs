@@ -11,7 +11,6 @@ public class ProgramTests {
         using (var program = new TestProgram()) {
             var texts = program.WaitForText("本地服务已启动");
             Assert.Contains("游戏状态：未运行", texts);
-            Assert.Contains("网页连接：等待网页连接", texts);
         }
         // 退出 ended Main, which freed the port.
         var listener = new TcpListener(IPAddress.Loopback, 28770);
@@ -62,6 +61,16 @@ public class ProgramTests {
             program.Click("关闭游戏");
             program.WaitForText("游戏状态：未运行");
             Assert.Empty(System.Diagnostics.Process.GetProcessesByName("PathOfIdle"));
+        }
+    }
+
+    [Fact]
+    public void WebConnectionShowsWhileThePageAsksForData() {
+        using (var program = new TestProgram()) {
+            // An earlier test's asking is forgotten after 5 seconds.
+            program.WaitForText("网页连接：等待网页连接");
+            new WebClient().DownloadString(NativeHost.ServerUrl + "api/snapshot");
+            program.WaitForText("网页连接：网页已连接");
         }
     }
 
