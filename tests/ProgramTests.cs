@@ -65,6 +65,18 @@ public class ProgramTests {
     }
 
     [Fact]
+    public void GameStatusSaysWhenTheSchemaIsNotLoaded() {
+        using (new TestGame()) {
+            Assert.StartsWith("已连接（PID ", NativeHost.SummaryText());
+            var broken = Path.GetTempFileName();
+            File.WriteAllText(broken, "{\"typeInfoRvas\": {\"Game\": \"0xZZ\"}}");
+            M1SchemaReader.Load(broken);
+            Assert.Equal("运行中（数据结构未加载）", NativeHost.SummaryText());
+        }
+        M1SchemaReader.LoadDefaultSchema();
+    }
+
+    [Fact]
     public void WebConnectionShowsWhileThePageAsksForData() {
         using (var program = new TestProgram()) {
             // An earlier test's asking is forgotten after 5 seconds.

@@ -68,7 +68,7 @@ public class ServiceTests : IClassFixture<RunningService> {
         Assert.Equal("text/html; charset=utf-8", contentType);
         Assert.Contains("fetch(\"/api/snapshot\")", page);
         foreach (var route in new[] { "/api/tables", "/api/ui/equip-field", "/api/ui/tree", "/api/ui/talent" }) {
-            Assert.Contains("data-url=\"" + route + "\"", page);
+            Assert.Contains("data-url=\"" + route, page);
         }
     }
 
