@@ -370,7 +370,7 @@ public static class M1SchemaReader
                 sb.Append("\"" + JsonEscape(Paths[i].Name) + "\":");
                 sb.Append(ResolvePath(handle, staticFields, Paths[i]));
             }
-            sb.Append("}}" + error);
+            sb.Append("}" + error + "}");
             return sb.ToString();
         }
         catch (Exception ex)

@@ -83,10 +83,10 @@ public class ReaderBranchTests {
             File.WriteAllText(other, File.ReadAllText(Shipped).Replace("\"gameAssemblySha256\": \"\"", "\"gameAssemblySha256\": \"00FF\""));
             M1SchemaReader.Load(other);
             try {
-                var snapshot = M1SchemaReader.SnapshotJson();
-                Assert.Contains("\"versionMismatch\":true", snapshot);
-                Assert.Contains("\"expectedSha\":\"00FF\"", snapshot);
-                Assert.Contains("\"name\":\"测试者\"", snapshot);
+                var snapshot = TestGame.Json(M1SchemaReader.SnapshotJson());
+                Assert.Equal(true, snapshot["versionMismatch"]);
+                Assert.Contains("fingerprint mismatch", (string)snapshot["error"]);
+                Assert.Contains("\"name\":\"测试者\"", M1SchemaReader.SnapshotJson());
             } finally {
                 M1SchemaReader.LoadDefaultSchema();
             }
