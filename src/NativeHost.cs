@@ -108,8 +108,8 @@ public static class NativeHost {
 
     public static string SummaryText() {
         if (Process.GetProcessesByName("PathOfIdle").Length == 0) return "未运行";
-        var snapshot = new JavaScriptSerializer().DeserializeObject(M1SchemaReader.SnapshotJson()) as Dictionary<string, object>;
-        if (snapshot == null || !(bool)snapshot["enabled"]) return "运行中（数据结构未加载）";
+        var snapshot = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(M1SchemaReader.SnapshotJson());
+        if (!(bool)snapshot["enabled"]) return "运行中（数据结构未加载）";
         var game = snapshot.ContainsKey("game") ? snapshot["game"] as Dictionary<string, object> : null;
         if (game == null || !game.ContainsKey("pid")) return "运行中，未连接";
         return "已连接（PID " + game["pid"] + "）";

@@ -37,7 +37,7 @@ public class ProgramTests {
         var game = Path.GetTempFileName();
         File.Delete(TestProgram.Settings);
         using (var program = new TestProgram()) {
-            program.Form.BeginInvoke(new System.Action(() => TestProgram.All(program.Form).OfType<Button>().First(b => b.Text == "设置游戏路径").PerformClick()));
+            program.Click("设置游戏路径");
             var dialog = TestProgram.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("选择游戏可执行文件")));
             dialog.Invoke(new System.Action(() => {
                 // The file name box is the one combo box that can be typed in.

@@ -34,8 +34,12 @@ public sealed class TestProgram : IDisposable {
         return (string)Form.Invoke(new Func<string>(() => string.Join("\n", All(Form).Select(c => c.Text))));
     }
 
+    /// <summary>
+    /// Clicks without waiting, so a click that opens a dialog returns; what is read next through
+    /// Invoke runs after the click.
+    /// </summary>
     public void Click(string button) {
-        Form.Invoke(new Action(() => All(Form).OfType<Button>().First(b => b.Text == button).PerformClick()));
+        Form.BeginInvoke(new Action(() => All(Form).OfType<Button>().First(b => b.Text == button).PerformClick()));
     }
 
     /// <summary>
