@@ -837,12 +837,13 @@ public static class M1SchemaReader
     }
 
     /// <summary>
-    /// Four bytes are read, so a nonzero byte anywhere among them yields true.
+    /// One byte is read, as a bool field takes; a failed read yields false.
     /// </summary>
     private static bool ReadBool(IntPtr handle, long address)
     {
-        uint value = (uint)ReadInt32(handle, address);
-        return value != 0;
+        byte[] buf = new byte[1];
+        IntPtr read;
+        return ReadProcessMemory(handle, (IntPtr)address, buf, 1, out read) && read.ToInt32() == 1 && buf[0] != 0;
     }
 
     /// <summary>

@@ -34,7 +34,8 @@ public class ReaderTests : IClassFixture<TestGame> {
         Assert.Equal(9, Object(Array(rune["affixes"]).Single())["value"]);
         Assert.Equal(120, Object(item["attributes"])["101"]);
         var talent = Object(Array(hero["talents"])[0]);
-        Assert.Equal(new object[] { 3001, 4, true, 2, "Focus" }, new[] { talent["id"], talent["level"], talent["isAlien"], talent["baseLevel"], talent["name"] });
+        // The false flags share a word with the true one.
+        Assert.Equal(new object[] { 3001, 4, false, false, true, 2, "Focus" }, new[] { talent["id"], talent["level"], talent["isFixed"], talent["isInspired"], talent["isAlien"], talent["baseLevel"], talent["name"] });
     }
 
     [Fact]

@@ -173,7 +173,7 @@ public static class Program
         {
             if (!fields.TryGetValue(property.Name, out var field)) throw new InvalidDataException(type + " has no field " + property.Name);
             if (field.Type == "int") Write32(obj + field.Offset, property.Value.GetInt32());
-            else if (field.Type == "bool") Write32(obj + field.Offset, property.Value.GetBoolean() ? 1 : 0);
+            else if (field.Type == "bool") Marshal.WriteByte((IntPtr)(obj + field.Offset), (byte)(property.Value.GetBoolean() ? 1 : 0));
             else if (field.Type == "float") WriteFloat(obj + field.Offset, property.Value.GetSingle());
             else Write64(obj + field.Offset, Pointer(field.Type, property.Value));
         }
