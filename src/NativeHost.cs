@@ -107,7 +107,9 @@ public static class NativeHost {
     }
 
     public static string SummaryText() {
-        if (Process.GetProcessesByName("PathOfIdle").Length == 0) return "未运行";
+        var processes = Process.GetProcessesByName("PathOfIdle");
+        foreach (var process in processes) process.Dispose();
+        if (processes.Length == 0) return "未运行";
         var snapshot = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(M1SchemaReader.SnapshotJson());
         if (!(bool)snapshot["enabled"]) return "运行中（数据结构未加载）";
         var game = snapshot.ContainsKey("game") ? snapshot["game"] as Dictionary<string, object> : null;

@@ -12,6 +12,11 @@ public class NativeHostForm : Form {
     private readonly Label StatusLabel, GameStateLabel, WebStateLabel, DetailLabel;
     private readonly Button LaunchGameButton, CloseGameButton;
     private readonly Timer RefreshTimer;
+    /// <summary>
+    /// The last action's failure, null when it didn't fail. Every refresh shows it in place of the
+    /// service's state until the next action replaces it.
+    /// </summary>
+    private string FailureTitle, FailureText;
 
     private static readonly Color Parchment = Color.FromArgb(247, 243, 234);
     private static readonly Color InkBrown = Color.FromArgb(59, 52, 40);
@@ -195,6 +200,7 @@ public class NativeHostForm : Form {
             dialog.Filter = "游戏程序|PathOfIdle.exe|所有文件|*.*";
             if (dialog.ShowDialog() == DialogResult.OK) {
                 NativeHost.SetGamePath(dialog.FileName);
+                FailureTitle = null;
                 // Refresh first, then set the message, so the refresh doesn't overwrite it. It
                 // stays until the next timer tick, at most about a second later.
                 UpdateStatus();
@@ -232,6 +238,7 @@ public class NativeHostForm : Form {
         // name, so any copy running counts as running.
         var gameProcesses = Process.GetProcessesByName("PathOfIdle");
         var gameRunning = gameProcesses.Length > 0;
+        foreach (var process in gameProcesses) process.Dispose();
 
         var gameSummary = NativeHost.SummaryText();
         GameStateLabel.Text = "游戏状态：" + gameSummary;
@@ -253,6 +260,12 @@ public class NativeHostForm : Form {
             + Environment.NewLine
             + "游戏路径：" + (NativeHost.GamePath ?? "未找到");
         DetailLabel.ForeColor = MutedBrown;
+        if (FailureTitle != null) {
+            StatusLabel.Text = FailureTitle;
+            StatusLabel.ForeColor = ErrorColor;
+            DetailLabel.Text = FailureText;
+            DetailLabel.ForeColor = ErrorColor;
+        }
 
         // 控制按钮状态
         LaunchGameButton.Enabled = !gameRunning;
@@ -264,41 +277,40 @@ public class NativeHostForm : Form {
     private void LaunchGameClick() {
         string error;
         // A false result with a null error shows no failure text. UpdateStatus still runs either
-        // way, first, so that it doesn't overwrite the failure text before the next tick.
-        var launched = NativeHost.LaunchGame(out error);
-        UpdateStatus();
-        if (!launched && error != null) {
-            StatusLabel.Text = "启动游戏失败";
-            StatusLabel.ForeColor = ErrorColor;
-            DetailLabel.Text = error;
-            DetailLabel.ForeColor = ErrorColor;
+        // way.
+        FailureTitle = null;
+        if (!NativeHost.LaunchGame(out error) && error != null) {
+            FailureTitle = "启动游戏失败";
+            FailureText = error;
         }
+        UpdateStatus();
     }
 
     private void CloseGameClick() {
         string error;
-        var closed = NativeHost.CloseGame(out error);
-        UpdateStatus();
-        if (!closed && error != null) {
-            StatusLabel.Text = "关闭游戏失败";
-            StatusLabel.ForeColor = ErrorColor;
-            DetailLabel.Text = error;
-            DetailLabel.ForeColor = ErrorColor;
+        FailureTitle = null;
+        if (!NativeHost.CloseGame(out error) && error != null) {
+            FailureTitle = "关闭游戏失败";
+            FailureText = error;
         }
+        UpdateStatus();
     }
 
     private void OpenWeb() {
+        FailureTitle = null;
         try {
             // If starting the fixed address throws, NativeHost.ServerUrl is tried. If that also
-            // fails, only the status text changes.
+            // fails, the window names the address to open by hand and the reason.
             Process.Start("http://localhost:28770");
         } catch {
             try {
                 Process.Start(NativeHost.ServerUrl);
-            } catch {
-                StatusLabel.Text = "请点击「打开数据页面」按钮查看数据";
+            } catch (Exception ex) {
+                FailureTitle = "打开数据页面失败，请在浏览器中打开 " + NativeHost.ServerUrl;
+                FailureText = ex.Message;
             }
         }
+        UpdateStatus();
     }
 }
 

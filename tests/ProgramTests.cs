@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -91,6 +92,8 @@ public class ProgramTests {
         File.Delete(TestProgram.Settings);
         using (var program = new TestProgram()) {
             program.Click("启动游戏");
+            // The reason outlasts the refresh ticks.
+            Thread.Sleep(1500);
             var texts = program.Texts();
             Assert.Contains("启动游戏失败", texts);
             Assert.Contains("未设置游戏路径", texts);
