@@ -1626,19 +1626,19 @@ public static class M1SchemaReader
                         // because its condition requires transformComps to still be empty.
                         for (long siblingProbeOff = 0x10; siblingProbeOff <= 0x280 && transformComps.Count == 0; siblingProbeOff += 0x8)
                         {
-                            long first2 = ReadPtr(handle, startComp + siblingProbeOff);
-                            if (first2 == 0 || first2 == startComp)
+                            long firstSibling = ReadPtr(handle, startComp + siblingProbeOff);
+                            if (firstSibling == 0 || firstSibling == startComp)
                             {
                                 continue;
                             }
-                            string firstClass = ReadClassName(handle, first2);
+                            string firstClass = ReadClassName(handle, firstSibling);
                             if (firstClass != "RectTransform" && firstClass != "Transform") continue;
 
                             // explicit validation: walk the sibling chain and verify all are Transform/RectTransform
                             var chain = new List<long>();
                             chain.Add(startComp);
-                            chain.Add(first2);
-                            long scan = first2;
+                            chain.Add(firstSibling);
+                            long scan = firstSibling;
                             bool badChain = false;
                             // A chain ends at a null pointer or at a node it already holds, so a
                             // cycle cannot loop forever. Any node that is not a transform rejects
@@ -1758,13 +1758,13 @@ public static class M1SchemaReader
                 nProbeSb.Append("\"heroInfoMod\":\"").Append(JsonEscape(ReadClassName(handle, heroInfoMod))).Append("\",");
                 nProbeSb.Append("\"equipFieldRoot\":\"").Append(JsonEscape(ReadClassName(handle, equipFieldRoot))).Append("\"");
                 nProbeSb.Append("},\"wordClasses\":{");
-                bool f0 = true;
+                bool firstWord = true;
                 long[] interesting = new long[] { 0x10, 0x20, 0x30, 0x50, 0x60, 0xa0, 0xb0, 0xd0, 0xf0 };
                 foreach (long off in interesting)
                 {
                     long v = ReadPtr(handle, equipFieldRoot + off);
-                    if (!f0) nProbeSb.Append(',');
-                    f0 = false;
+                    if (!firstWord) nProbeSb.Append(',');
+                    firstWord = false;
                     nProbeSb.Append("\"0x").Append(off.ToString("x2")).Append("\":\"")
                         .Append(JsonEscape(v == 0 ? "null" : ReadClassName(handle, v))).Append("\"");
                 }
@@ -1773,17 +1773,17 @@ public static class M1SchemaReader
                 // UiTreeJson; the equip root comes from the shared constant.
                 long[] fieldOffs = new long[] { 0x30, 0x38, HeroInfoModEquipFieldRootOff, 0x48 };
                 string[] fieldLabels = new[] { "mainAttrRoot", "baseAttrRoot", "equipFieldRoot", "bodyRoot" };
-                bool fFirst = true;
+                bool firstField = true;
                 for (int fi = 0; fi < fieldOffs.Length; fi++)
                 {
                     long p = ReadPtr(handle, heroInfoMod + fieldOffs[fi]);
-                    if (!fFirst) nProbeSb.Append(',');
-                    fFirst = false;
+                    if (!firstField) nProbeSb.Append(',');
+                    firstField = false;
                     nProbeSb.Append("\"").Append(fieldLabels[fi]).Append("\":{")
                         .Append("\"ptr\":").Append(p).Append(",")
                         .Append("\"class\":\"").Append(JsonEscape(ReadClassName(handle, p))).Append("\"");
                     byte[] dump = new byte[64];
-                    if (p != 0 && ReadProcessMemory(handle, (IntPtr)p, dump, dump.Length, out IntPtr rr) && rr.ToInt32() == dump.Length)
+                    if (p != 0 && ReadProcessMemory(handle, (IntPtr)p, dump, dump.Length, out IntPtr dumpRead) && dumpRead.ToInt32() == dump.Length)
                     {
                         nProbeSb.Append(",\"hex\":\"");
                         foreach (byte b in dump) { nProbeSb.Append(b.ToString("x2")); }
@@ -1815,7 +1815,7 @@ public static class M1SchemaReader
                 nProbeSb.Append("]}");
                 nProbeSb.Append(",\"hex\":\"");
                 byte[] raw = new byte[768];
-                if (ReadProcessMemory(handle, (IntPtr)equipFieldRoot, raw, raw.Length, out IntPtr rRaw) && rRaw.ToInt32() == raw.Length)
+                if (ReadProcessMemory(handle, (IntPtr)equipFieldRoot, raw, raw.Length, out IntPtr rawRead) && rawRead.ToInt32() == raw.Length)
                 {
                     foreach (byte b in raw) { nProbeSb.Append(b.ToString("x2")); }
                 }
@@ -1823,10 +1823,10 @@ public static class M1SchemaReader
                 long cachedWrap = ReadPtr(handle, equipFieldRoot + 0x10);
                 if (cachedWrap != 0)
                 {
-                    byte[] cb = new byte[256];
-                    if (ReadProcessMemory(handle, (IntPtr)cachedWrap, cb, cb.Length, out IntPtr r2) && r2.ToInt32() == cb.Length)
+                    byte[] cachedBytes = new byte[256];
+                    if (ReadProcessMemory(handle, (IntPtr)cachedWrap, cachedBytes, cachedBytes.Length, out IntPtr cachedRead) && cachedRead.ToInt32() == cachedBytes.Length)
                     {
-                        foreach (byte b in cb) { nProbeSb.Append(b.ToString("x2")); }
+                        foreach (byte b in cachedBytes) { nProbeSb.Append(b.ToString("x2")); }
                     }
                 }
                 nProbeSb.Append("\"}");
