@@ -1516,8 +1516,7 @@ public static class M1SchemaReader
                 return "{\"enabled\":true,\"game\":{\"running\":true},\"error\":\"GameAssembly.dll not found\"}";
             }
 
-            long classPtr;
-            long staticFields = ReadStaticFields(handle, gameBase, out classPtr);
+            long staticFields = ReadStaticFields(handle, gameBase, out _);
             // Each hop is skipped once an earlier one is 0, so a closed screen stops at the first
             // null.
             long sceneMgr = staticFields == 0 ? 0 : ReadPtr(handle, staticFields + GameSceneMgrOff);
@@ -1730,7 +1729,7 @@ public static class M1SchemaReader
                 }
                 // gridLayoutSource stays empty unless this fallback produced at least four
                 // children.
-                if (!(transformComps.Count < 4))
+                if (transformComps.Count >= 4)
                 {
                     gridLayoutSource = nativeLayoutPath;
                 }
@@ -1922,9 +1921,9 @@ public static class M1SchemaReader
                 {
                     if (i > 0) sb.Append(',');
                     sb.Append("{\"index\":").Append(i)
-                        .Append(",\"x\":").Append(bestCoords[i][0].ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))
-                        .Append(",\"y\":").Append(bestCoords[i][1].ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))
-                        .Append(",\"z\":").Append(bestCoords[i][2].ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))
+                        .Append(",\"x\":").Append(bestCoords[i][0].ToString("0.###", CultureInfo.InvariantCulture))
+                        .Append(",\"y\":").Append(bestCoords[i][1].ToString("0.###", CultureInfo.InvariantCulture))
+                        .Append(",\"z\":").Append(bestCoords[i][2].ToString("0.###", CultureInfo.InvariantCulture))
                         .Append('}');
                 }
             }
@@ -2032,7 +2031,7 @@ public static class M1SchemaReader
         {
             text = text.Substring(2);
         }
-        return long.Parse(text, System.Globalization.NumberStyles.HexNumber);
+        return long.Parse(text, NumberStyles.HexNumber);
     }
 
     /// <summary>
@@ -2134,16 +2133,16 @@ public static class M1SchemaReader
         sb.Append("{\"depth\":").Append(depth)
             .Append(",\"class\":\"").Append(JsonEscape(cls)).Append("\"")
             .Append(",\"name\":\"").Append(JsonEscape(name)).Append("\"")
-            .Append(",\"anchorMin\":[").Append(aMinX.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(',')
-            .Append(aMinY.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(']')
-            .Append(",\"anchorMax\":[").Append(aMaxX.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(',')
-            .Append(aMaxY.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(']')
-            .Append(",\"anchoredPosition\":[").Append(posX.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(',')
-            .Append(posY.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(']')
-            .Append(",\"sizeDelta\":[").Append(szX.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(',')
-            .Append(szY.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(']')
-            .Append(",\"pivot\":[").Append(pX.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append(',')
-            .Append(pY.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append("]");
+            .Append(",\"anchorMin\":[").Append(aMinX.ToString("0.##", CultureInfo.InvariantCulture)).Append(',')
+            .Append(aMinY.ToString("0.##", CultureInfo.InvariantCulture)).Append(']')
+            .Append(",\"anchorMax\":[").Append(aMaxX.ToString("0.##", CultureInfo.InvariantCulture)).Append(',')
+            .Append(aMaxY.ToString("0.##", CultureInfo.InvariantCulture)).Append(']')
+            .Append(",\"anchoredPosition\":[").Append(posX.ToString("0.##", CultureInfo.InvariantCulture)).Append(',')
+            .Append(posY.ToString("0.##", CultureInfo.InvariantCulture)).Append(']')
+            .Append(",\"sizeDelta\":[").Append(szX.ToString("0.##", CultureInfo.InvariantCulture)).Append(',')
+            .Append(szY.ToString("0.##", CultureInfo.InvariantCulture)).Append(']')
+            .Append(",\"pivot\":[").Append(pX.ToString("0.##", CultureInfo.InvariantCulture)).Append(',')
+            .Append(pY.ToString("0.##", CultureInfo.InvariantCulture)).Append("]");
 
         nodeBudget[0]--;
         var children = UiChildren(handle, nativeTransform);
@@ -2178,8 +2177,7 @@ public static class M1SchemaReader
         {
             long gameBase = FindModuleBase(proc, "GameAssembly.dll");
             if (gameBase == 0) return "{\"error\":\"GameAssembly.dll not found\"}";
-            long classPtr;
-            long staticFields = ReadStaticFields(handle, gameBase, out classPtr);
+            long staticFields = ReadStaticFields(handle, gameBase, out _);
             long sceneMgr = staticFields == 0 ? 0 : ReadPtr(handle, staticFields + GameSceneMgrOff);
             long nowScene = sceneMgr == 0 ? 0 : ReadPtr(handle, sceneMgr + SceneMgrNowSceneOff);
             long heroPageCell = nowScene == 0 ? 0 : ReadPtr(handle, nowScene + GameSceneHeroPageCellOff);
@@ -2255,8 +2253,7 @@ public static class M1SchemaReader
         {
             long gameBase = FindModuleBase(proc, "GameAssembly.dll");
             if (gameBase == 0) return "{\"error\":\"GameAssembly.dll not found\"}";
-            long classPtr;
-            long staticFields = ReadStaticFields(handle, gameBase, out classPtr);
+            long staticFields = ReadStaticFields(handle, gameBase, out _);
             long sceneMgr = staticFields == 0 ? 0 : ReadPtr(handle, staticFields + GameSceneMgrOff);
             long nowScene = sceneMgr == 0 ? 0 : ReadPtr(handle, sceneMgr + SceneMgrNowSceneOff);
             long heroPageCell = nowScene == 0 ? 0 : ReadPtr(handle, nowScene + GameSceneHeroPageCellOff);
