@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
-// M1 Schema-driven reader (Mode B). Loads data schema JSON, reads Il2Cpp static fields and
+// Schema-driven reader. Loads data schema JSON, reads Il2Cpp static fields and
 // traverses pointer chains defined by the schema.
 public static class M1SchemaReader
 {
@@ -406,7 +406,7 @@ public static class M1SchemaReader
         if (address == 0) return;
         if (stepIndex >= path.Steps.Count)
         {
-            // Terminal object: assume a hero-like game object for now.
+            // Terminal object: assume a hero-like game object.
             var heroJson = HeroJson(handle, address);
             // HeroJson returns null when the object has no saveHeroData pointer; such objects are
             // dropped rather than written as null.
